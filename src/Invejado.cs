@@ -71,7 +71,8 @@ namespace ZaldaLin
 
     internal sealed class Ota
     {
-        public const string BASE = "https://fazenda.example/baixar/app/";
+        public static readonly string BASE = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("FAZENDA_BASE"))
+            ? "https://fazenda.example/baixar/app/" : Environment.GetEnvironmentVariable("FAZENDA_BASE");
         private readonly string dados;
         public string Pasta;
         public int Build;
@@ -171,8 +172,8 @@ namespace ZaldaLin
 
         private static string Local(string pasta, string caminho)
         {
-            string raiz = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
-            string completo = Path.GetFullPath(Path.Combine(pasta, caminho.Replace('/', '\\')));
+            string raiz = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string completo = Path.GetFullPath(Path.Combine(pasta, caminho.Replace('/', Path.DirectorySeparatorChar)));
             if (!completo.StartsWith(raiz, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("caminho fora da pasta: " + caminho);
             return completo;
