@@ -59,15 +59,19 @@ namespace ZaldaLin.Tests
             }
         }
 
-        [Fact]
-        public void BaixarApkAvisaQueFoiProNavegador()
+        [Theory]
+        [InlineData("baixarApk", "script try{otaFim('navegador')}catch(e){}")]
+        [InlineData("ir https://fora.example/", "cancelada https://fora.example/")]
+        [InlineData("janela https://fora.example/", "janela https://fora.example/ tratada")]
+        [InlineData("microfone", "permissao Microphone Allow")]
+        public void APaginaPedeEOProgramaResponde(string pedido, string resposta)
         {
             using (Jogo j = new Jogo())
             {
                 j.Abrir();
                 j.Esperar("documento");
-                j.Escrever("baixarApk");
-                Assert.Equal("script try{otaFim('navegador')}catch(e){}", j.Esperar(""));
+                j.Escrever(pedido);
+                Assert.Equal(resposta, j.Esperar(""));
             }
         }
 
@@ -101,32 +105,6 @@ namespace ZaldaLin.Tests
                 Assert.True(Jogo.Ate(() => borda() != "0x0" && borda() != ""), "tela não pôs a borda");
                 j.Escrever("telacheia");
                 Assert.True(Jogo.Ate(() => borda() == "0x0"), "o elemento em tela cheia não tirou a borda");
-            }
-        }
-
-        [Fact]
-        public void LinksDeForaNaoFicamNoJogo()
-        {
-            using (Jogo j = new Jogo())
-            {
-                j.Abrir();
-                j.Esperar("documento");
-                j.Escrever("ir https://fora.example/");
-                Assert.Equal("cancelada https://fora.example/", j.Esperar(""));
-                j.Escrever("janela https://fora.example/");
-                Assert.Equal("janela https://fora.example/ tratada", j.Esperar(""));
-            }
-        }
-
-        [Fact]
-        public void MicrofoneLiberadoSemPerguntar()
-        {
-            using (Jogo j = new Jogo())
-            {
-                j.Abrir();
-                j.Esperar("documento");
-                j.Escrever("microfone");
-                Assert.Equal("permissao Microphone Allow", j.Esperar(""));
             }
         }
     }
