@@ -41,6 +41,7 @@ namespace ZaldaLin.Tests
             livre.Stop();
             servidor = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + porta + " --directory \"" + servida + "\"")
                 { UseShellExecute = false, RedirectStandardError = true });
+            servidor.BeginErrorReadLine();   // o registro dos pedidos não enche o cano
             Assert.True(Jogo.Ate(() => { try { new TcpClient("127.0.0.1", porta).Close(); return true; } catch { return false; } }));
             return "http://127.0.0.1:" + porta + "/";
         }
