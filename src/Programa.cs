@@ -88,14 +88,14 @@ namespace ZaldaLin
             Build = proprio != null ? proprio.Build : 0;
             try
             {
-                string pid = Path.Combine(dados, "atual.txt");
-                string nome = File.Exists(pid) ? File.ReadAllText(pid).Trim() : "";
+                string atual = Path.Combine(dados, "atual.txt");
+                string nome = File.Exists(atual) ? File.ReadAllText(atual).Trim() : "";
                 Pacote vindo = nome.Length > 0 ? Pacote.DaPasta(Path.Combine(dados, nome)) : null;
                 if (vindo != null && vindo.Build > Build)
                 {
                     Pasta = Path.Combine(dados, nome); Build = vindo.Build;
                 }
-                else { try { File.Delete(pid); } catch { } }
+                else { try { File.Delete(atual); } catch { } }
                 Limpar();
             }
             catch { }
