@@ -43,8 +43,7 @@ namespace ZaldaLin
         {
             Pacote p = new Pacote();
             p.Texto = texto;
-            string[] linhas = texto.Split('\n');
-            foreach (string bruta in linhas)
+            foreach (string bruta in texto.Split('\n'))
             {
                 string l = bruta.TrimEnd('\r');
                 if (l.Length == 0) continue;

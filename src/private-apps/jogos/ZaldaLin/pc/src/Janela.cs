@@ -119,12 +119,12 @@ namespace ZaldaLin
                         long agora = Environment.TickCount;
                         if (agora - ult < 120 && feito < total) return;   // não entope a janela
                         ult = agora;
-                        ui.Post(delegate { Js("otaProgresso(" + feito + "," + total + ")"); }, (object)null);
+                        ui.Post(delegate { Js("otaProgresso(" + feito + "," + total + ")"); }, null);
                     });
                 }
                 catch { r = "erro"; }
                 ocupado = false;
-                ui.Post(delegate { Js("otaFim('" + r + "')"); }, (object)null);
+                ui.Post(delegate { Js("otaFim('" + r + "')"); }, null);
             });
         }
 
@@ -228,7 +228,6 @@ namespace ZaldaLin
             base.OnLoad(e);
             ota = new Ota(Path.Combine(pastaApp, "jogo"), Path.Combine(pastaDados, "jogo"));
 
-            CoreWebView2 core;
             try
             {
                 // carrega a DLL do WebView2 da arquitetura certa
@@ -257,7 +256,7 @@ namespace ZaldaLin
                 return;
             }
 
-            core = web.CoreWebView2;
+            CoreWebView2 core = web.CoreWebView2;
             CoreWebView2Settings s = core.Settings;
             s.AreDefaultContextMenusEnabled = false;   // nada de "Salvar imagem como", "Abrir com..."
             s.AreDevToolsEnabled = false;
@@ -272,7 +271,7 @@ namespace ZaldaLin
                 CoreWebView2HostResourceAccessKind.Allow);
 
             scriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(Ponte());
-            core.WebMessageReceived += new EventHandler<CoreWebView2WebMessageReceivedEventArgs>(Mensagem);
+            core.WebMessageReceived += Mensagem;
 
             core.NewWindowRequested += delegate(object o, CoreWebView2NewWindowRequestedEventArgs a)
             {
